@@ -280,10 +280,12 @@ public class TrayApplication : ApplicationContext
         _tray.ContextMenuStrip?.Dispose();
         _tray.ContextMenuStrip = menu;
         // NotifyIcon has no public way to open its context menu from code; this reflection call
-        // reaches the non-public ShowContextMenu, and the null-conditional turns a missing method
-        // into no menu at all instead of an exception.
-        typeof(NotifyIcon).GetMethod("ShowContextMenu",
-            BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(_tray, null);
+        // reaches the non-public ShowContextMenu where it exists. Mono's NotifyIcon lacks it, so
+        // there the menu is shown at the cursor.
+        var show = typeof(NotifyIcon).GetMethod("ShowContextMenu",
+            BindingFlags.NonPublic | BindingFlags.Instance);
+        if (show != null) show.Invoke(_tray, null);
+        else menu.Show(Cursor.Position);
     }
 
     private ToolStripMenuItem Item(string text)

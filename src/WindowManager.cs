@@ -50,7 +50,7 @@ public static class WindowManager {
             string exe = GetProcessName(pid);
             list.Add(new WindowInfo(h, title, exe, (eStyle & NativeApi.WS_EX_TOPMOST) != 0));
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
 
         list.Sort((a, b) => string.Compare(a.Title, b.Title, StringComparison.OrdinalIgnoreCase));
         return list;
@@ -60,7 +60,7 @@ public static class WindowManager {
         nint hProc = NativeApi.OpenProcess(NativeApi.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
         // An empty name means the process could not be opened or queried; the window is still
         // listed.
-        if (hProc == nint.Zero) return "";
+        if (hProc == IntPtr.Zero) return "";
         try {
             var sb  = new StringBuilder(260);
             // On input this is the buffer size; on success the call overwrites it with the
