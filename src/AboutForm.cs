@@ -4,18 +4,10 @@ using System.Windows.Forms;
 
 namespace PinTop;
 
-public class AboutForm : Form
+public class AboutForm : DialogForm
 {
-    public AboutForm(bool isDark)
+    public AboutForm(bool isDark) : base(isDark, L.T("about"))
     {
-        Text = L.T("about");
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(320, 150);
-        BackColor = isDark ? Color.FromArgb(32, 32, 36) : Color.FromArgb(248, 248, 252);
-        ForeColor = isDark ? Color.FromArgb(230, 230, 235) : Color.FromArgb(35, 35, 40);
-
         var name = new Label { Text = "PinTop", Location = new Point(16, 14), AutoSize = true, Font = new Font(Font.FontFamily, 14f, FontStyle.Bold) };
         var version = new Label { Text = "v" + Assembly.GetExecutingAssembly().GetName().Version.ToString(3), Location = new Point(16, 46), AutoSize = true };
         var desc = new Label { Text = L.T("about_desc"), Location = new Point(16, 72), AutoSize = true };

@@ -17,14 +17,14 @@ public class TrayApplication : ApplicationContext
     private readonly Dictionary<nint, byte> _opacity = new();
     private readonly HashSet<nint> _autoApplied = new();
 
-    private static readonly Theme _dark = new(
+    internal static readonly Theme _dark = new(
         Color.FromArgb(32, 32, 36), Color.FromArgb(55, 55, 62), Color.White,
         Color.FromArgb(230, 230, 235), Color.FromArgb(140, 140, 155),
         Color.FromArgb(255, 170, 40), Color.FromArgb(80, 200, 120),
         Color.FromArgb(240, 85, 85), Color.FromArgb(55, 55, 62),
         Color.FromArgb(60, 60, 68), Color.FromArgb(65, 65, 72));
 
-    private static readonly Theme _light = new(
+    internal static readonly Theme _light = new(
         Color.FromArgb(248, 248, 252), Color.FromArgb(230, 232, 240), Color.FromArgb(25, 25, 30),
         Color.FromArgb(35, 35, 40), Color.FromArgb(110, 110, 125),
         Color.FromArgb(230, 130, 0), Color.FromArgb(30, 160, 70),
