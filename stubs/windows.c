@@ -172,9 +172,7 @@ int IsWindowVisible(H h) {
     return w && w->visible;
 }
 
-intptr_t GetWindowLongPtrW(H h, int index) {
-    Win *w = find(h);
-    if (!w) return 0;
+static intptr_t window_long(Win *w, int index) {
     if (index == GWL_STYLE) return (w->child ? WS_CHILD : 0) | (w->visible ? WS_VISIBLE : 0);
     if (index == GWL_EXSTYLE)
         return (w->topmost ? WS_EX_TOPMOST : 0) | (w->tool ? WS_EX_TOOLWINDOW : 0) |
@@ -182,10 +180,15 @@ intptr_t GetWindowLongPtrW(H h, int index) {
     return 0;
 }
 
+intptr_t GetWindowLongPtrW(H h, int index) {
+    Win *w = find(h);
+    return w ? window_long(w, index) : 0;
+}
+
 intptr_t SetWindowLongPtrW(H h, int index, intptr_t value) {
-    intptr_t old = GetWindowLongPtrW(h, index);
     Win *w = find(h);
     if (!w) return 0;
+    intptr_t old = window_long(w, index);
     if (index == GWL_STYLE) {
         w->child = (value & WS_CHILD) != 0;
         w->visible = (value & WS_VISIBLE) != 0;
