@@ -130,15 +130,17 @@ public class TrayApplication : ApplicationContext
 
     private void ShowMenu()
     {
+        var font = new Font("Segoe UI", 9f);
         var menu = new ContextMenuStrip
         {
             Renderer = new MenuRenderer(_t),
             BackColor = _t.Bg,
             ForeColor = _t.Fg,
             ShowImageMargin = false,
-            Font = new Font("Segoe UI", 9f),
+            Font = font,
             Padding = new Padding(0, 4, 0, 4)
         };
+        menu.Disposed += (_, _) => font.Dispose();
 
         // ── Window management ──
         var topItem = Item(L.T("window_mgmt"));
