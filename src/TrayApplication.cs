@@ -235,9 +235,7 @@ public class TrayApplication : ApplicationContext
         {
             var l = Item(name);
             l.Checked = Settings.Data.Language == code;
-            // Copied into a local so each click handler keeps its own language code.
-            var langCode = code;
-            l.Click += (_, _) => { Settings.Data.Language = langCode; Settings.Save(); L.SetLang(langCode); RefreshIcon(); };
+            l.Click += (_, _) => { Settings.Data.Language = code; Settings.Save(); L.SetLang(code); RefreshIcon(); };
             langParent.DropDownItems.Add(l);
         }
         settingsItem.DropDownItems.Add(langParent);
@@ -248,8 +246,7 @@ public class TrayApplication : ApplicationContext
         {
             var l = Item(L.T(key));
             l.Checked = Settings.Data.ThemeMode == mode;
-            var themeCode = mode;
-            l.Click += (_, _) => { Settings.Data.ThemeMode = themeCode; Settings.Save(); SyncTheme(); RefreshIcon(); };
+            l.Click += (_, _) => { Settings.Data.ThemeMode = mode; Settings.Save(); SyncTheme(); RefreshIcon(); };
             themeParent.DropDownItems.Add(l);
         }
         settingsItem.DropDownItems.Add(themeParent);
@@ -320,16 +317,13 @@ public class TrayApplication : ApplicationContext
         {
             var oi = Item(label);
             oi.Checked = cur == val;
-            // Copied per iteration so each handler applies its own value rather than sharing one
-            // variable.
-            var finalVal = val;
             oi.Click += (_, _) =>
             {
-                WindowManager.SetOpacity(w.Handle, finalVal);
+                WindowManager.SetOpacity(w.Handle, val);
                 // Full opacity is never stored, so _opacity lists only windows that must be
                 // restored to 255 on unpin-all or exit.
-                if (finalVal == 255) _opacity.Remove(w.Handle);
-                else _opacity[w.Handle] = finalVal;
+                if (val == 255) _opacity.Remove(w.Handle);
+                else _opacity[w.Handle] = val;
             };
             opacityParent.DropDownItems.Add(oi);
         }
