@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace PinTop;
@@ -19,7 +20,7 @@ public class MenuRenderer : ToolStripProfessionalRenderer, IDisposable {
     /// The base renderer takes its colors from this table for every part not overridden below, such
     /// as the image margin and check backgrounds.
     /// </summary>
-    public MenuRenderer(Theme t) : base(new CT(t)) {
+    public MenuRenderer(Theme t) : base(new ThemeColorTable(t)) {
         _t = t;
         _hoverBrush = new SolidBrush(t.Hover);
         _bgBrush    = new SolidBrush(t.Bg);
@@ -42,8 +43,8 @@ public class MenuRenderer : ToolStripProfessionalRenderer, IDisposable {
         // Only a hovered, enabled item gets a fill; every other item shows the strip background
         // beneath it.
         if (!e.Item.Selected || !e.Item.Enabled) return;
-        using var p = RR(e.Item.Size.Width, e.Item.Size.Height);
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        using var p = RoundedRect(e.Item.Size.Width, e.Item.Size.Height);
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.FillPath(_hoverBrush, p);
     }
 
@@ -57,7 +58,7 @@ public class MenuRenderer : ToolStripProfessionalRenderer, IDisposable {
 
     protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e) {
         var r = e.AffectedBounds;
-        using var p = new System.Drawing.Drawing2D.GraphicsPath();
+        using var p = new GraphicsPath();
         const float cr = 6;
         p.AddArc(0, 0, cr*2, cr*2, 180, 90);
         // Right and bottom arcs sit at Width-1 and Height-1 so the 1 px border stays inside the
@@ -66,7 +67,7 @@ public class MenuRenderer : ToolStripProfessionalRenderer, IDisposable {
         p.AddArc(r.Width-1-cr*2, r.Height-1-cr*2, cr*2, cr*2, 0, 90);
         p.AddArc(0, r.Height-1-cr*2, cr*2, cr*2, 90, 90);
         p.CloseFigure();
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.DrawPath(_borderPen, p);
     }
 
@@ -89,8 +90,8 @@ public class MenuRenderer : ToolStripProfessionalRenderer, IDisposable {
         });
     }
 
-    private static System.Drawing.Drawing2D.GraphicsPath RR(int w, int h) {
-        var p = new System.Drawing.Drawing2D.GraphicsPath();
+    private static GraphicsPath RoundedRect(int w, int h) {
+        var p = new GraphicsPath();
         // The hover shape is inset 3 px on each side and 1 px top and bottom, so a 200 x 24 item
         // gets a 194 x 22 shape with 4 px corners.
         p.AddRoundedRectangle(3, 1, w - 6, h - 2, 4f);
@@ -110,9 +111,9 @@ public class MenuRenderer : ToolStripProfessionalRenderer, IDisposable {
 /// Maps the Theme onto the professional color table; item borders are transparent so only the
 /// rounded hover fill marks the selection.
 /// </summary>
-public class CT : ProfessionalColorTable {
+public class ThemeColorTable : ProfessionalColorTable {
     private readonly Theme _t;
-    public CT(Theme t) { _t = t; }
+    public ThemeColorTable(Theme t) { _t = t; }
     public override Color MenuBorder                     => _t.Border;
     public override Color MenuItemBorder                 => Color.Transparent;
     public override Color MenuItemSelected               => _t.Hover;
@@ -133,8 +134,8 @@ public class CT : ProfessionalColorTable {
     public override Color CheckPressedBackground         => _t.Check;
 }
 
-public static class GpExt {
-    public static void AddRoundedRectangle(this System.Drawing.Drawing2D.GraphicsPath p,
+public static class GraphicsPathExtensions {
+    public static void AddRoundedRectangle(this GraphicsPath p,
         float x, float y, float w, float h, float r) {
         // A radius below half a pixel gives a plain rectangle instead of arcs too small to draw.
         if (r < 0.5f) { p.AddRectangle(new RectangleF(x, y, w, h)); return; }
